@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -217,6 +218,17 @@ public sealed class UpdateEngineTests : IDisposable
             Assert.Equal(File.ReadAllBytes(Launcher), File.ReadAllBytes(target));
             Assert.Equal("old launcher", File.ReadAllText(target + ".previous"));
         }
+    }
+
+    [Fact]
+    public void ChoosingAFolderRefusesADriveRootAndAFolderBehindALink()
+    {
+        Assert.Throws<IOException>(() => new UpdateEngine(Path.GetPathRoot(temp)));
+        Directory.CreateDirectory(game);
+        var link = Path.Combine(temp, "link");
+        Process.Start("ln", "-s " + game + " " + link).WaitForExit();
+        Assert.Throws<IOException>(() => new UpdateEngine(Path.Combine(link, "Cliente")));
+        new UpdateEngine(Path.Combine(game, "Cliente")).Dispose();
     }
 
     [Fact]
