@@ -204,17 +204,16 @@ public sealed class UpdateEngineTests : IDisposable
             Assert.False(engine.LauncherUpdateNeeded(Path.Combine(client, "Wow.exe")));
 
             var apply = typeof(Program).GetMethod("ApplySelfUpdate", BindingFlags.NonPublic | BindingFlags.Static);
+            var request = Path.Combine(temp, "request.json");
+            Action<string> applyTo = name =>
+            {
+                File.WriteAllText(request, UpdateEngine.Json.Serialize(new SelfUpdateRequest { parent = int.MaxValue, target = Path.Combine(temp, name), root = game, envelope = signed }));
+                apply.Invoke(null, new object[] { request });
+            };
+            Assert.IsType<IOException>(Assert.Throws<TargetInvocationException>(() => applyTo("Other.exe")).InnerException);
             var target = Path.Combine(temp, "MelleBex (2).exe");
             File.WriteAllText(target, "old launcher");
-            foreach (var name in new[] { "Other.exe", "MelleBex (2).exe" })
-            {
-                var request = Path.Combine(temp, "request.json");
-                File.WriteAllText(request, UpdateEngine.Json.Serialize(new SelfUpdateRequest { parent = int.MaxValue, target = Path.Combine(temp, name), root = game, envelope = signed }));
-                if (name == "Other.exe")
-                    Assert.IsType<IOException>(Assert.Throws<TargetInvocationException>(() => apply.Invoke(null, new object[] { request })).InnerException);
-                else
-                    apply.Invoke(null, new object[] { request });
-            }
+            applyTo("MelleBex (2).exe");
             Assert.Equal(File.ReadAllBytes(Launcher), File.ReadAllBytes(target));
             Assert.Equal("old launcher", File.ReadAllText(target + ".previous"));
         }
