@@ -131,9 +131,7 @@ public sealed class UpdateEngineTests : IDisposable
         server.ChunkSize = 8192;
         Write("Data/a.pak", new string('a', 20000));
         Write("Wow.exe", new string('w', 20000));
-        Publish(2);
-        var staged = UpdateEngine.Verify(File.ReadAllText(Path.Combine(server.Folder, "latest.json")))
-            .files.Single(f => f.path == "Data/a.pak").chunks.Select(c => "objects/" + c.hash.Substring(0, 2) + "/" + c.hash).ToList();
+        var staged = UpdateEngine.Verify(Publish(2)).files.Single(f => f.path == "Data/a.pak").chunks.Select(c => "objects/" + c.hash.Substring(0, 2) + "/" + c.hash).ToList();
 
         using (var pause = new CancellationTokenSource())
         {
