@@ -342,6 +342,9 @@ namespace Dalviren
                         // target still in place, so it leaves the file as it is. A file that was
                         // new is deleted only if it exists.
                         var entry=new JournalEntry{path=f.path,old=File.Exists(target),started=true};journal.entries.Add(entry);Atomic(journalPath,Json.Serialize(journal));
+                        // Files with the same content share one staging file, so each but the last
+                        // swaps in a copy of it.
+                        if(plan.Skip(plan.IndexOf(f)+1).Any(p=>p.sha256==f.sha256)){File.Copy(stage,stage+".copy",true);stage+=".copy";}
                         if(entry.old)File.Replace(stage,target,backup);else File.Move(stage,target);
                     }
                     token.ThrowIfCancellationRequested();foreach(var f in removals){var target=Target(f.path);var backup=Backup(f.path);CheckParents(backup);Directory.CreateDirectory(Path.GetDirectoryName(backup));if(File.Exists(backup))throw new IOException("Hay una copia pendiente de recuperar.");

@@ -85,9 +85,11 @@ public sealed class UpdateEngineTests : IDisposable
     {
         Write("Data/old.pak", "dropped later");
         Write("WTF/Config.wtf", "SET gxWindow 1");
+        Write("Data/b.pak", "data a 1");
         Publish(1);
         Assert.True(await Update());
         Assert.Equal("wow 1", Installed("Wow.exe"));
+        Assert.Equal("data a 1", Installed("Data/b.pak"));
         Assert.Equal("SET gxWindow 1", Installed("WTF/Config.wtf"));
         Assert.True(File.Exists(Path.Combine(game, ".dalviren", "state.json")));
         Assert.True(File.Exists(Path.Combine(game, ".dalviren", "installed-release.json")));
