@@ -185,6 +185,7 @@ namespace Dalviren
         private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         private bool busy;
         private bool ready;
+        private bool paused;
         private bool closeAfter;
         private bool closing;
         private bool rendering;
@@ -281,11 +282,11 @@ namespace Dalviren
             });
             Closing += OnClosing;
             // Every 60 seconds: refresh realm status, then run a silent check unless a run is
-            // active or the game holds the client files.
+            // active, the user paused the download, or the game holds the client files.
             timer.Tick += async delegate
             {
                 await RealmStatus();
-                if (!busy && !UpdateEngine.GameRunning(folder)) await Run(false, false);
+                if (!busy && !paused && !UpdateEngine.GameRunning(folder)) await Run(false, false);
             };
             Loaded += async delegate
             {
@@ -402,6 +403,7 @@ namespace Dalviren
             }
             SetBusy(true);
             ready = false;
+            paused = false;
             cancellation = new CancellationTokenSource();
             Find<Button>("PlayButton").Content = "COMPROBANDO";
             Text("StatusTitle", "Buscando actualizaciones");
@@ -477,6 +479,7 @@ namespace Dalviren
             }
             catch (OperationCanceledException)
             {
+                paused = true;
                 Text("StatusTitle", "Descarga en pausa");
                 Text("StatusDetail", "El progreso descargado se conserva. Pulsa Reanudar para continuar.");
                 Find<Button>("PlayButton").Content = "REANUDAR";
