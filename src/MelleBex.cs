@@ -341,7 +341,12 @@ namespace Dalviren
                 ShowNewFolderButton = true
             })
             {
-                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                // The timer is stopped while the dialog is open, so no silent run starts before
+                // a new folder is chosen.
+                timer.Stop();
+                System.Windows.Forms.DialogResult choice = dialog.ShowDialog();
+                timer.Start();
+                if (choice != System.Windows.Forms.DialogResult.OK) return;
                 try
                 {
                     // Constructing an engine validates the chosen folder before it is saved. An
