@@ -332,6 +332,9 @@ namespace Dalviren
                     // it to undo the swaps, and without it a crash midway would leave a mix of old
                     // and new files. It is written only when something will actually change.
                     if(plan.Count>0||removals.Count>0)Atomic(journalPath,Json.Serialize(journal));
+                    // Files with the same content share one staging file, so each but the last of
+                    // them swaps in a copy of it.
+                    var uses=plan.GroupBy(f=>f.sha256).ToDictionary(g=>g.Key,g=>g.Count());
                     foreach(var f in plan){var stage=Path.Combine(Work,"staging",f.sha256+".new");if(GameRunning(Root))throw new IOException("WoW se ha abierto durante la actualización. Ciérralo y reanuda.");
                         var target=Target(f.path);var backup=Backup(f.path);Directory.CreateDirectory(Path.GetDirectoryName(target));Directory.CreateDirectory(Path.GetDirectoryName(backup));CheckParents(backup);
                         // An existing backup belongs to an unresolved transaction, and overwriting
@@ -342,9 +345,7 @@ namespace Dalviren
                         // target still in place, so it leaves the file as it is. A file that was
                         // new is deleted only if it exists.
                         var entry=new JournalEntry{path=f.path,old=File.Exists(target),started=true};journal.entries.Add(entry);Atomic(journalPath,Json.Serialize(journal));
-                        // Files with the same content share one staging file, so each but the last
-                        // swaps in a copy of it.
-                        if(plan.Skip(plan.IndexOf(f)+1).Any(p=>p.sha256==f.sha256)){File.Copy(stage,stage+".copy",true);stage+=".copy";}
+                        if(--uses[f.sha256]>0){File.Copy(stage,stage+".copy",true);stage+=".copy";}
                         if(entry.old)File.Replace(stage,target,backup);else File.Move(stage,target);
                     }
                     token.ThrowIfCancellationRequested();foreach(var f in removals){var target=Target(f.path);var backup=Backup(f.path);CheckParents(backup);Directory.CreateDirectory(Path.GetDirectoryName(backup));if(File.Exists(backup))throw new IOException("Hay una copia pendiente de recuperar.");
