@@ -82,13 +82,13 @@ namespace Dalviren
                     using (UpdateEngine engine = new UpdateEngine(args[1]))
                     {
                         engine.CheckAsync(CancellationToken.None).GetAwaiter().GetResult();
-                        bool launcher = engine.UpdateAsync(false, CancellationToken.None).GetAwaiter().GetResult();
+                        bool changed = engine.UpdateAsync(false, CancellationToken.None).GetAwaiter().GetResult();
                         // The audit result is written atomically as JSON. "changed" is the value
                         // UpdateAsync returned.
                         UpdateEngine.Atomic(args[2], UpdateEngine.Json.Serialize(new
                         {
                             ok = true,
-                            changed = launcher,
+                            changed,
                             version = engine.Current.version,
                             files = engine.Current.files.Count
                         }));
