@@ -97,15 +97,15 @@ namespace Dalviren
         }
         static void ValidateFile(ReleaseFile f)
         {
-            if(f==null||f.size<0||f.size>32L*1024*1024*1024||!Digest(f.sha256)||f.chunks==null||f.chunks.Count>10000) throw new InvalidDataException("Archivo de actualización no válido.");
+            if(f==null||f.size<0||f.size>32L*1024*1024*1024||!IsDigest(f.sha256)||f.chunks==null||f.chunks.Count>10000) throw new InvalidDataException("Archivo de actualización no válido.");
             ValidateRelative(f.path);long total=0;
-            foreach(var chunk in f.chunks){if(chunk==null||!Digest(chunk.hash)||chunk.size<1||chunk.size>4L*1024*1024)throw new InvalidDataException("Bloque no válido.");total=checked(total+chunk.size);}
+            foreach(var chunk in f.chunks){if(chunk==null||!IsDigest(chunk.hash)||chunk.size<1||chunk.size>4L*1024*1024)throw new InvalidDataException("Bloque no válido.");total=checked(total+chunk.size);}
             if(total!=f.size)throw new InvalidDataException("Tamaño de archivo no válido.");
             // Only the config file or .cfg files may be seed files, which are installed once and
             // never replaced.
             if(f.seed&&!(f.path=="WTF/Config.wtf")&&!f.path.EndsWith(".cfg",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Archivo de preferencias no válido.");
         }
-        public static bool Digest(string s){return s!=null&&Regex.IsMatch(s,"\\A[0-9a-f]{64}\\z");}
+        public static bool IsDigest(string s){return s!=null&&Regex.IsMatch(s,"\\A[0-9a-f]{64}\\z");}
         public static void ValidateRelative(string path)
         {
             if(string.IsNullOrWhiteSpace(path)||path.Length>220||path.Contains('\\')||path.Contains(':')||path.StartsWith("/")||Path.IsPathRooted(path))throw new InvalidDataException("Ruta de actualización no válida.");
