@@ -42,7 +42,7 @@ namespace Dalviren
             if(Root.Length<4||Root.StartsWith(@"\\")) throw new IOException("Elige una carpeta local para el juego.");
             Work=Path.Combine(Root,".dalviren");
             origin=baseUrl;
-            System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
             // Redirects are refused, and decompression is off so that Content-Length and
             // Content-Range count the raw bytes that are hashed.
             http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None}){Timeout=TimeSpan.FromSeconds(45)};
